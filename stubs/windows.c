@@ -220,6 +220,7 @@ int LogonUser (const wchar *user, const wchar *domain, const wchar *password, in
   size_t room = 0;
   int error = ERROR_LOGON_FAILURE;
   FILE *f = NULL;
+  const char *machine = getenv ("MONO_REGISTRY_PATH");
 
   *token = NULL;
   if (domain)
@@ -230,7 +231,7 @@ int LogonUser (const wchar *user, const wchar *domain, const wchar *password, in
   }
   else
     full = strdup (name);
-  if (getenv ("MONO_REGISTRY_PATH") && asprintf (&path, "%s/accounts", getenv ("MONO_REGISTRY_PATH")) >= 0)
+  if (machine && asprintf (&path, "%s/accounts", machine) >= 0)
   {
     f = fopen (path, "r");
     free (path);
