@@ -22,12 +22,12 @@ public static class TalriRio
   public const int Done = 0;
   public const int Failed = 1;
   public const int WrongAccount = 2;
-  public const int Cancelled = 1223;
+  public const int Cancelled = ERROR_CANCELLED;
 
   const int CREDUIWIN_GENERIC = 0x00000001;
   const int CRED_PACK_GENERIC_CREDENTIALS = 0x00000004;
 
-  const int ERROR_CANCELLED = 0x000004C7;             // 1223: the person dismissed the dialog.
+  const int ERROR_CANCELLED = 1223; // The person dismissed the dialog.
   const int ERROR_LOGON_FAILURE = 1326;
   const int ERROR_ACCOUNT_RESTRICTION = 1327;
 
