@@ -353,14 +353,14 @@ public static class TalriRio
           return Failed;
         }
 
-        StringBuilder reply  = new StringBuilder (514);
+        StringBuilder typedUser = new StringBuilder (514);
         StringBuilder domain = new StringBuilder (338);
-        int replyLen = reply.Capacity, domainLen = domain.Capacity, passLen = PASSWORD_CHARS;
+        int typedUserLen = typedUser.Capacity, domainLen = domain.Capacity, passLen = PASSWORD_CHARS;
 
         // This clears whatever an earlier pass of the loop left, so a shorter password is never
         // followed by the tail of a longer one.
         Zero (typedPassword, PASSWORD_CHARS * 2);
-        bool unpacked = CredUnPackAuthenticationBuffer (0, outBuffer, outSize, reply, ref replyLen, domain, ref domainLen, typedPassword, ref passLen);
+        bool unpacked = CredUnPackAuthenticationBuffer (0, outBuffer, outSize, typedUser, ref typedUserLen, domain, ref domainLen, typedPassword, ref passLen);
         int unpackError = Marshal.GetLastWin32Error ();
         // The dialog's buffer also holds the password, so it is zeroed before CoTaskMemFree hands
         // it back.
@@ -380,7 +380,7 @@ public static class TalriRio
 
         // Whichever form it came back in, this is the account as typed; it is also offered again
         // if the dialog has to ask once more.
-        string typed = (domain.Length > 0 ? domain + "\\" + reply : reply.ToString ()).Trim ();
+        string typed = (domain.Length > 0 ? domain + "\\" + typedUser : typedUser.ToString ()).Trim ();
         prefill = typed;
         if (typed.Length == 0)
         {
